@@ -107,11 +107,32 @@ namespace Lornevia.EchoSounderProcessing
         
         /// <summary>
         /// Invariant culture keeps filter-file numbers parsing with '.' as the decimal separator
-        /// whatever the machine locale is.
+        /// whatever the machine locale is. The handlers and the provided parameters are joined to
+        /// the base here.
         /// </summary>
         public WBTChannelProcessing()
         {
             formatProvider = System.Globalization.CultureInfo.InvariantCulture;
+            ParameterChanging += WBTChannelProcessing_ParameterChanging;
+            ParameterAcquisition += WBTChannelProcessing_ParameterAcquisition;
+            RegisterParameter("ChannelIdLong", m_channelIdentifier);
+            RegisterParameter("TracePeakSampleIndex", m_tracePeakSampleIndex);
+            RegisterParameter("PowerData", m_powerAngleData);
+            RegisterParameter("FrequencyTSData", m_frequencyTSData);
+            RegisterParameter("WBTNominalFrequency", m_NominalFrequency);
+        }
+
+        /// <summary>
+        /// Takes the host's parameter server and sample-data server, and initializes the parameter
+        /// set on that server. Counterpart of ReleaseServices.
+        /// </summary>
+        public void InitializeServices(IParameterServerDN parameterServer, IProcessedDataPublisher transceiverDataServer)
+        {
+            m_parameterServer = parameterServer;
+            m_transceiverDataServer = transceiverDataServer;
+            m_parameterSet = new ParameterProxySet();
+            m_parameterSet.Initialize(m_parameterServer);
+            m_applicationDataFolder = ApplicationProperties.ApplicationDataFolder;
         }
         /// <summary>
         /// Terminates data subscriptions to Platform and Sampledata server
@@ -1029,11 +1050,11 @@ namespace Lornevia.EchoSounderProcessing
                             else
                                 caseNo = "192.168.1.40"; // Force a 120kHz configuration on other frequencies
                         }
-                        Path = m_applicationDataFolder + @"\Rxfilters\" + caseNo + @"\rx0filter.txt";
+                        Path = System.IO.Path.Combine(m_applicationDataFolder, "Rxfilters", caseNo, "rx0filter.txt");
 
                         // We check if an factory calibrated rxFilter exist. If not, we set it to the default WBT rxFilter for FM sweep 
                         if (!System.IO.File.Exists(Path))
-                            Path = System.IO.Path.GetFullPath(Lornevia.CommonAndInterfaces.Utility.ApplicationProperties.ApplicationRootPath + @"\WBT Complex\rxfilter.txt");
+                            Path = System.IO.Path.GetFullPath(System.IO.Path.Combine(Lornevia.CommonAndInterfaces.Utility.ApplicationProperties.ApplicationRootPath, "WBT Complex", "rxfilter.txt"));
                     }
                     if (System.IO.File.Exists(Path))
                     {
@@ -1065,7 +1086,7 @@ namespace Lornevia.EchoSounderProcessing
                         string[] parts = caseNo.Split('.');
                         Path = "OldFormat";
                         if (parts.Length != 1)
-                            Path = m_applicationDataFolder + @"\Rxfilters\" + caseNo + @"\rxCWfilter.txt";
+                            Path = System.IO.Path.Combine(m_applicationDataFolder, "Rxfilters", caseNo, "rxCWfilter.txt");
                     }
                     if (Path != "OldFormat")
                     {

@@ -14,7 +14,7 @@ namespace Lornevia.CommonAndInterfaces.Utility
         public static string ApplicationRootPath { get { return AppContext.BaseDirectory; } }
 
         /// <summary>The application's data folder; the host sets it.</summary>
-        public static string ApplicationDataFolder { get; set; }
+        public static string ApplicationDataFolder { get; set; } = "";
     }
 }
 
