@@ -28,6 +28,7 @@ namespace Lornevia.EchoSounderProcessing.Example
         // The last ping's results.
         public int[] PowerData;
         public int PeakIndex;
+        public double PeakPowerDB, PeakAthwartship, PeakAlongship;
         public ParameterAcquisitionEventArgs.ValueResult FrequencyTSResult;
         public float[] FrequencyTSData;
         public double NominalFrequency;
@@ -102,8 +103,10 @@ namespace Lornevia.EchoSounderProcessing.Example
                 // Power in the low 16 bits; the high 16 bits hold alongship * 256 + athwartship, in steps of pi / 128.
                 int angles = (PowerData[PeakIndex] >> 16) & 0xFFFF;
                 sbyte athwartship = (sbyte)(angles & 0xFF), alongship = (sbyte)((angles - athwartship) >> 8);
-                m_output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  strongest sample {0}: {1:F2} dB, athwartship {2:F2} deg, alongship {3:F2} deg",
-                    PeakIndex, (short)PowerData[PeakIndex] / DBW2EKCONVERSION, athwartship * 180.0 / 128.0 / Setting("AngleSensitivityAthwartship"), alongship * 180.0 / 128.0 / Setting("AngleSensitivityAlongship")));
+                PeakPowerDB = (short)PowerData[PeakIndex] / DBW2EKCONVERSION;
+                PeakAthwartship = athwartship * 180.0 / 128.0 / Setting("AngleSensitivityAthwartship");
+                PeakAlongship = alongship * 180.0 / 128.0 / Setting("AngleSensitivityAlongship");
+                m_output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  strongest sample {0}: {1:F2} dB, athwartship {2:F2} deg, alongship {3:F2} deg", PeakIndex, PeakPowerDB, PeakAthwartship, PeakAlongship));
                 Channel.SetParameter("TracePeakSampleIndex", PeakIndex);
             }
 

@@ -24,15 +24,16 @@ namespace Lornevia.EchoSounderProcessing.Tests
 
         public void Dispose() { Directory.Delete(m_folder, true); }
 
-        /// <summary>The example's settings with the setup lines of the same keys replaced, then the pings.</summary>
+        /// <summary>
+        /// The example's settings with the setup lines of the same keys replaced, then the pings:
+        /// by default one, with one target at 4 m.
+        /// </summary>
         private Program Run(string[] changes, params string[] pings)
         {
             Program program = new Program(TextWriter.Null);
-            program.Run(Setup.Select(l => changes.FirstOrDefault(c => c.Split(' ')[0] == l.Split(' ')[0]) ?? l).Concat(pings), m_folder);
+            program.Run(Setup.Select(l => changes.FirstOrDefault(c => c.Split(' ')[0] == l.Split(' ')[0]) ?? l).Concat(pings.Length > 0 ? pings : new[] { "Ping", "Target 4 -40 0 0" }), m_folder);
             return program;
         }
-
-        private static double PowerDB(Program program) { return (short)program.PowerData[program.PeakIndex] / 85.0413592; }
 
         private static double PeakRange(Program program, double pulseLength)
         {
@@ -52,10 +53,9 @@ namespace Lornevia.EchoSounderProcessing.Tests
 
             Assert.Equal(4000 + ReplicaLength - 1, program.PowerData.Length);
             Assert.Equal(4.0, PeakRange(program, 0.001024), 1);
-            // Angles in steps of pi / 128 electrical: 1.5 and -0.5 degrees at sensitivity 23.
-            int angles = program.PowerData[program.PeakIndex] >> 16;
-            Assert.Equal(1.5 * 23 * 128 / 180, (sbyte)angles, 0.6);
-            Assert.Equal(-0.5 * 23 * 128 / 180, (sbyte)((angles - (sbyte)angles) >> 8), 0.6);
+            // Electrical angle steps of pi / 128 are 0.06 degrees at sensitivity 23.
+            Assert.Equal(1.5, program.PeakAthwartship, 0.06);
+            Assert.Equal(-0.5, program.PeakAlongship, 0.06);
 
             Assert.Equal(ValueResult.ValueRead, program.FrequencyTSResult);
             float[] ts = program.FrequencyTSData;
@@ -70,7 +70,7 @@ namespace Lornevia.EchoSounderProcessing.Tests
         [Fact]
         public void TargetSixDBStrongerGivesTargetStrengthSixDBHigher()
         {
-            float[] weak = Run(new string[0], "Ping", "Target 4 -40 0 0").FrequencyTSData;
+            float[] weak = Run(new string[0]).FrequencyTSData;
             float[] strong = Run(new string[0], "Ping", "Target 4 -34 0 0").FrequencyTSData;
 
             for (int i = 2; i < weak.Length; i++)
@@ -103,16 +103,16 @@ namespace Lornevia.EchoSounderProcessing.Tests
             WriteFile("1.1", "rxCWfilter.txt", new[] { "CW filter 120000 1000" }.Concat(Enumerable.Range(0, 128).Select(n =>
                 FormattableString.Invariant($"{1000 * Math.Cos(2 * Math.PI * 120000 * n / 500000.0)} {1000 * Math.Sin(2 * Math.PI * 120000 * n / 500000.0)}"))).ToArray());
 
-            Program program = Run(CwSetup, "Ping", "Target 4 -40 0 0");
+            Program program = Run(CwSetup);
 
             Assert.Equal(4.0, PeakRange(program, 0.000256), 1);
             // Echo amplitude over the transmit amplitude sqrt(1000 W x 75 ohm / 2), as RMS.
-            Assert.Equal(-40 - 20 * Math.Log10(Math.Sqrt(1000 * 75 / 2.0) * Math.Sqrt(2)), PowerDB(program), 0.6);
+            Assert.Equal(-40 - 20 * Math.Log10(Math.Sqrt(1000 * 75 / 2.0) * Math.Sqrt(2)), program.PeakPowerDB, 0.6);
             Assert.Equal(ValueResult.ValueUpdated, program.FrequencyTSResult);
             Assert.Equal(new[] { 120000F, 120000F }, program.FrequencyTSData);
             Assert.Equal(120000.0, program.NominalFrequency);
 
-            Program unfiltered = Run(CwSetup.Append("ProcessingMgr/WBTCwMatchFilter 0").ToArray(), "Ping", "Target 4 -40 0 0");
+            Program unfiltered = Run(CwSetup.Append("ProcessingMgr/WBTCwMatchFilter 0").ToArray());
 
             Assert.Empty(unfiltered.PowerData);
         }
@@ -125,7 +125,7 @@ namespace Lornevia.EchoSounderProcessing.Tests
             Console.SetError(errors);
             try
             {
-                Program program = Run(new[] { "ChannelIdLong" }, "Ping", "Target 4 -40 0 0");
+                Program program = Run(new[] { "ChannelIdLong" });
 
                 Assert.Empty(program.PowerData);
                 Assert.Equal("", errors.ToString());
@@ -146,21 +146,21 @@ namespace Lornevia.EchoSounderProcessing.Tests
         public void FactoryFilterInTheCaseFolderIsTakenBeforeTheDefault(string channelId, string caseFolder)
         {
             string[] changes = { "ChannelIdLong " + channelId };
-            double defaultPower = PowerDB(Run(changes, "Ping", "Target 4 -40 0 0"));
+            double defaultPower = Run(changes).PeakPowerDB;
             // The default's single centre tap at half amplitude: the replica halves, the echo doubles.
             WriteFile(caseFolder, "rx0filter.txt", new[] { "32767", "0x00004000" }.Concat(Enumerable.Repeat("0x00000000", 7)).ToArray());
 
-            Assert.Equal(defaultPower + 6.02, PowerDB(Run(changes, "Ping", "Target 4 -40 0 0")), 0.05);
+            Assert.Equal(defaultPower + 6.02, Run(changes).PeakPowerDB, 0.05);
         }
 
         [Fact]
         public void FmFilterTapsReadAsSignedHexWithTheImaginaryPartFirst()
         {
-            double defaultPower = PowerDB(Run(new string[0], "Ping", "Target 4 -40 0 0"));
+            double defaultPower = Run(new string[0]).PeakPowerDB;
             // C000 is -0.5 of 32767, as the imaginary part: the replica's magnitude halves.
             WriteFile("192.168.1.40", "rx0filter.txt", new[] { "32767", "0xC0000000" }.Concat(Enumerable.Repeat("0x00000000", 7)).ToArray());
 
-            Assert.Equal(defaultPower + 6.02, PowerDB(Run(new string[0], "Ping", "Target 4 -40 0 0")), 0.05);
+            Assert.Equal(defaultPower + 6.02, Run(new string[0]).PeakPowerDB, 0.05);
         }
 
         [Theory]
@@ -169,7 +169,7 @@ namespace Lornevia.EchoSounderProcessing.Tests
         [InlineData(140000, 40000, 160000)] // none inside: the middle of the band
         public void NominalFrequencyIsTheOnlyNominalFrequencyInsideTheBand(double frequency, double bandWidth, double expected)
         {
-            Program program = Run(new[] { FormattableString.Invariant($"TransceiverMgr/<id>/Frequency {frequency}"), FormattableString.Invariant($"TransceiverMgr/<id>/Sweep {bandWidth / 0.001024}") }, "Ping", "Target 4 -40 0 0");
+            Program program = Run(new[] { FormattableString.Invariant($"TransceiverMgr/<id>/Frequency {frequency}"), FormattableString.Invariant($"TransceiverMgr/<id>/Sweep {bandWidth / 0.001024}") });
 
             Assert.Equal(expected, program.NominalFrequency, 3);
         }
@@ -186,7 +186,7 @@ namespace Lornevia.EchoSounderProcessing.Tests
         [Fact]
         public void PingAfterReleaseServicesDoesNotReachTheChannel()
         {
-            Program program = Run(new string[0], "Ping", "Target 4 -40 0 0");
+            Program program = Run(new string[0]);
 
             new Transceiver(program.ParameterServer, program.SampleDataServer, "WBT 120 1 Split120").Ping(3000, new[] { new Transceiver.Target { Range = 2, Level = -40 } });
 
