@@ -1258,9 +1258,9 @@ namespace Lornevia.EchoSounderProcessing
 
             // Decimate to 500kHz to be conform with the TxSignal used in the RxSignalClimbZ:convolution
             m_decimationFactor = ((int)(m_RxFilter.Length + 1) / 4);
-            // Takes every m_decimationFactor-th sample starting at 0. The count rounds up by one
-            // to cover the last partial stride.
-            Slice transmitSlice = new Slice(0, resampledTxSignal.Length / m_decimationFactor + 1, m_decimationFactor);
+            // Takes every m_decimationFactor-th sample starting at 0. The count rounds up to
+            // cover the last partial stride.
+            Slice transmitSlice = new Slice(0, (resampledTxSignal.Length - 1) / m_decimationFactor + 1, m_decimationFactor);
             FloatComplex comp = new FloatComplex((float)Math.Sqrt(this.TransmitPower * TRANSDUCER_IMPEDANCE / 2.0));
             m_TxSignal = (FloatComplexVector)(resampledTxSignal[transmitSlice] * comp);
 

@@ -68,6 +68,16 @@ namespace Lornevia.EchoSounderProcessing.Tests
         }
 
         [Fact]
+        public void ReplicaIsBuiltWhenItsLengthIsAMultipleOfTheDecimationFactor()
+        {
+            // 2050 samples at 2 MHz and 14 more from the filter: 2064, decimated by 4 to 516.
+            Program program = Run(new[] { "TransceiverMgr/<id>/PulseLength 0.001025" });
+
+            Assert.Equal(4000 + 516 - 1, program.PowerData.Length);
+            Assert.Equal(4.0, PeakRange(program, 0.001025), 1);
+        }
+
+        [Fact]
         public void TargetSixDBStrongerGivesTargetStrengthSixDBHigher()
         {
             float[] weak = Run(new string[0]).FrequencyTSData;
