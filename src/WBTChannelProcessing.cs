@@ -20,8 +20,8 @@ namespace Lornevia.EchoSounderProcessing
     /// <summary>
     /// COM component for one transceiver channel. It becomes active only after ParameterChanging
     /// supplies a non-empty ChannelIdLong. That event registers the channel parameters and opens
-    /// the Complex4Float32 sample subscription. Incoming data and PowerData reads are serialised on
-    /// m_powerDataLockObject.
+    /// the Complex4Float32 sample subscription. Incoming data, replica rebuilds and PowerData and
+    /// FrequencyTSData reads are serialised on m_powerDataLockObject.
     /// </summary>
     [Guid("B2D84ADB-9E31-4a40-B873-8EBD8A131DA4")]
     [ProgId("Lornevia.EchoSounderProcessing.WBTChannelProcessing")]
@@ -339,6 +339,8 @@ namespace Lornevia.EchoSounderProcessing
             {
                 if (args.Name == "FrequencyTSData")
                 { 
+                    // Holds the data lock, so the compressed vectors and PowerData stay those of one ping.
+                    lock (m_powerDataLockObject)
                     if (this.Sweep > 0.0)
                     {
                         // A trace peak index of zero or less means no peak has been reported, so
@@ -1192,6 +1194,8 @@ namespace Lornevia.EchoSounderProcessing
         {
             try
             {
+                // Holds the data lock, so no ping is compressed or read against a half-built replica.
+                lock (m_powerDataLockObject)
                 if (this.Sweep >= 0.0 && m_sampleDistance > 0 && this.TransmitPower != 0.0 && this.Frequency != 0.0 && this.PulseLength != 0.0 && this.SoundVelocity != 0.0 && this.SampleInterval != 0.0)
                 {
                     // The receive filter must be built before GetTxSignal, which convolves with it
