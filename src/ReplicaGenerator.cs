@@ -27,14 +27,11 @@ namespace Lornevia.EchoSounderProcessing
             float fs = 2e6F; // this should used signal processor frequency, not processing frequency
             float Ts = 1 / fs; // sample interval in seconds
 
-            // piece-wise constant step calculated using fractional hertz
-            float T_step = 1 / fc; // length of time step in seconds, should in principle try to avoid commensurbility between T_step and Ts
             float theta0 = 0F, theta = 0F;
             
             // Pulse length in samples at 2 MHz, e.g. 1 ms gives 2000 samples; zero or negative
             // lengths leave no samples to build.
             int N_pulse = (int)Math.Round(fs * Ti);
-            FloatComplexVector filter = new FloatComplexVector(N_pulse, new FloatComplex(1.0F));
 
             float T_lo = Ts; // local oscillator time step
             
@@ -65,14 +62,14 @@ namespace Lornevia.EchoSounderProcessing
             
             // Here the slope percentage is passed as given, while the emulated version passes
             // twice the slope.
-            FloatVector pulse_env = GetSignalEnvelope(N_pulse, (float)Sl);
+            FloatVector pulse_env = GetSignalEnvelope(N_pulse, Sl);
             
-            FloatComplexVector filter1 = (FloatComplexVector)pulse_env * pulse;
+            FloatComplexVector filter = (FloatComplexVector)pulse_env * pulse;
             // Unit energy normalisation makes correlation peaks comparable between replicas of
             // different length.
-            filter1 /= (FloatComplex)(float)filter1.TwoNorm();
+            filter /= (FloatComplex)filter.TwoNorm();
 
-            return filter1;
+            return filter;
         }
 
         public FloatComplexVector GetEmulatedFilterCoefficients(float Frequency, float BandWidth, float PulseLength, float Slope)
@@ -87,12 +84,9 @@ namespace Lornevia.EchoSounderProcessing
             float fs = 2e6F; // this should used signal processor frequency, not processing frequency
             float Ts = 1/fs; // sample interval in seconds
 
-            // piece-wise constant step calculated using fractional hertz
-            float T_step = 1/fc; // length of time step in seconds, should in principle try to avoid commensurbility between T_step and Ts
             float theta0 = 0F, theta = 0F;
 
             int N_pulse = (int)Math.Round(fs*Ti);
-            FloatComplexVector filter = new FloatComplexVector(N_pulse, new FloatComplex(1.0F));
 
             float T_lo = Ts; // local oscillator time step
             theta0 = 2 * (float)Math.PI * (fc * T_lo); // initial phase of the complex exponential
@@ -112,31 +106,31 @@ namespace Lornevia.EchoSounderProcessing
             FloatVector pulseImag = new FloatVector(N_pulse);
             pulseReal[0] = RealVal;
             pulseImag[0] = ImagVal;
-            float X1 = 0F;
-            float X2 = 0F;
+            float RealProduct = 0F;
+            float ImagProduct = 0F;
 
             for (int i = 1; i < N_pulse; i++)
             {
                 // Every product is rescaled back to n_bits, emulating hardware truncation of each
                 // multiply.
-                nbitsCmplxMult(n_bits, n_bits, pulseReal[i-1], pulseImag[i-1], RealVal, ImagVal, out X1, out X2);
-                pulseReal[i] = X1;
-                pulseImag[i] = X2;
+                nbitsCmplxMult(n_bits, n_bits, pulseReal[i-1], pulseImag[i-1], RealVal, ImagVal, out RealProduct, out ImagProduct);
+                pulseReal[i] = RealProduct;
+                pulseImag[i] = ImagProduct;
                 if ((i % 64) == 0)
                 {
-                    nbitsCmplxMult(n_bits, n_bits, RealVal, ImagVal, RealValStep, ImagValStep, out X1, out X2);
-                    RealVal = X1;
-                    ImagVal = X2;
+                    nbitsCmplxMult(n_bits, n_bits, RealVal, ImagVal, RealValStep, ImagValStep, out RealProduct, out ImagProduct);
+                    RealVal = RealProduct;
+                    ImagVal = ImagProduct;
                 }
             }
 
             // The envelope slope here is doubled relative to the plain replica.
-            FloatVector pulse_env = GetSignalEnvelope(N_pulse, (float)2*Sl);
-            FloatComplexVector filter1 = new FloatComplexVector(pulseReal, pulseImag);
-            filter1 = (FloatComplexVector)pulse_env * filter1;
+            FloatVector pulse_env = GetSignalEnvelope(N_pulse, 2 * Sl);
+            FloatComplexVector filter = new FloatComplexVector(pulseReal, pulseImag);
+            filter = (FloatComplexVector)pulse_env * filter;
             // Normalising removes the 2^29 fixed-point scale along with pulse energy.
-            filter1 /= (FloatComplex)(float)filter1.TwoNorm();
-            return filter1;
+            filter /= (FloatComplex)filter.TwoNorm();
+            return filter;
         }
         private void nbitsCmplxMult(int n_in, int n_out, float RealIn1, float ImagIn1, float RealIn2, float ImagIn2, out float RealOut, out float ImagOut)
         {
@@ -195,7 +189,7 @@ namespace Lornevia.EchoSounderProcessing
                 }
                 else
                 {
-                    pulse_env[i] = (float)1.0;
+                    pulse_env[i] = 1.0F;
                 }
             }
 
