@@ -289,10 +289,10 @@ namespace Lornevia.EchoSounderProcessing
             FloatComplex1DConvolution convolution = new FloatComplex1DConvolution(m_TxSignalConjReverse, splitBeamCollection.NoOfSamples);
             // Dividing by the replica energy ||tx||² normalises the correlation. If m_TxSignal is
             // empty the norm is 0 and every output becomes NaN or infinity.
-            m_RxPulseCompressedPortFore = convolution.Convolve(m_RxSignalPortFore) / (FloatComplex)((float)normValueTx);
-            m_RxPulseCompressedForeStarboard = convolution.Convolve(m_RxSignalForeStarboard) / (FloatComplex)((float)normValueTx);
-            m_RxPulseCompressedStarboardAft = convolution.Convolve(m_RxSignalStarboardAft) / (FloatComplex)((float)normValueTx);
-            m_RxPulseCompressedAftPort = convolution.Convolve(m_RxSignalAftPort) / (FloatComplex)((float)normValueTx);
+            m_RxPulseCompressedPortFore = convolution.Convolve(m_RxSignalPortFore) / (FloatComplex)normValueTx;
+            m_RxPulseCompressedForeStarboard = convolution.Convolve(m_RxSignalForeStarboard) / (FloatComplex)normValueTx;
+            m_RxPulseCompressedStarboardAft = convolution.Convolve(m_RxSignalStarboardAft) / (FloatComplex)normValueTx;
+            m_RxPulseCompressedAftPort = convolution.Convolve(m_RxSignalAftPort) / (FloatComplex)normValueTx;
 
 
             // The average of the four quadrants gives the full-beam signal used for power and for
@@ -324,7 +324,7 @@ namespace Lornevia.EchoSounderProcessing
                 // Word layout: the low 16 bits hold signed power, and the high 16 bits hold angle1
                 // in the upper byte and angle0 in the lower byte. The mask keeps a negative power
                 // from sign-filling the angle bits.
-                m_powerAngleData[i] = ((Int32)power & 0x0000FFFF) | ((Int32)angle << 16);
+                m_powerAngleData[i] = (power & 0x0000FFFF) | (angle << 16);
             }
         }
         
@@ -632,7 +632,7 @@ namespace Lornevia.EchoSounderProcessing
                 // Note that data subscription will be started several times without channel id. This means that we cannot go into the started state before a proper channel id has been assigned
                 if (args.Name == "ChannelIdLong")
                 {
-                    m_channelID = (string)(object)args.Value;
+                    m_channelID = (string)args.Value;
                     // An empty channel id is ignored, so parameter registration and the data
                     // subscription wait for a real id. A repeat id registers the handlers again.
                     if (m_channelID.Length > 0)
@@ -1261,12 +1261,12 @@ namespace Lornevia.EchoSounderProcessing
             convolution.Convolve(originalFilterCoefficients, ref resampledTxSignal);
 
             // Decimate to 500kHz to be conform with the TxSignal used in the RxSignalClimbZ:convolution
-            m_decimationFactor = ((int)(m_RxFilter.Length + 1) / 4);
+            m_decimationFactor = (m_RxFilter.Length + 1) / 4;
             // Takes every m_decimationFactor-th sample starting at 0. The count rounds up to
             // cover the last partial stride.
             Slice transmitSlice = new Slice(0, (resampledTxSignal.Length - 1) / m_decimationFactor + 1, m_decimationFactor);
             FloatComplex comp = new FloatComplex((float)Math.Sqrt(this.TransmitPower * TRANSDUCER_IMPEDANCE / 2.0));
-            m_TxSignal = (FloatComplexVector)(resampledTxSignal[transmitSlice] * comp);
+            m_TxSignal = resampledTxSignal[transmitSlice] * comp;
 
             return(new FloatComplexVector(m_TxSignal));
         }
@@ -1285,14 +1285,14 @@ namespace Lornevia.EchoSounderProcessing
             // Calculate the autocorrelation of the TX signal
             FloatComplex1DConvolution convolution = new FloatComplex1DConvolution(TxSignal, TxSignal.Length);
             float normValueTx = (TxSignal.TwoNorm() * TxSignal.TwoNorm());
-            FloatComplexVector autocorrelatedTxSignal = convolution.Convolve(NMathFunctions.Conj(TxSignal.Reverse())) / (FloatComplex)((float)normValueTx);
+            FloatComplexVector autocorrelatedTxSignal = convolution.Convolve(NMathFunctions.Conj(TxSignal.Reverse())) / (FloatComplex)normValueTx;
 
             // Extract range to work with and zerofill for odd convolution 
             // If transmitSignal has odd number of samples then the autocorrelation function is not centered correctly
             int noSamples = (int)((this.DistanceBeforeTracePeak + this.DistanceAfterTracePeak) / m_sampleDistance);
             // Length / 2 is the centre of the autocorrelation. The window starts
             // DistanceBeforeTracePeak earlier and is clipped to the vector's bounds.
-            int startIndex = (int)autocorrelatedTxSignal.Length / 2 - (int)(this.DistanceBeforeTracePeak / m_sampleDistance);
+            int startIndex = autocorrelatedTxSignal.Length / 2 - (int)(this.DistanceBeforeTracePeak / m_sampleDistance);
             Range mainSlice;
             if (startIndex <= 0)
                 mainSlice = new Range(0, autocorrelatedTxSignal.Length - 1);
