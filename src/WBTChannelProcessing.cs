@@ -55,7 +55,7 @@ namespace Lornevia.EchoSounderProcessing
         /// Used as sqrt(P * Z / 2) to turn transmit power into a replica amplitude.
         /// </summary>
         private const double TRANSDUCER_IMPEDANCE = 75.0;
-        private const int NUMBER_OF_SPITBEAM_CHANNELS = 4;
+        private const int NUMBER_OF_SPLITBEAM_CHANNELS = 4;
         protected IParameterServerDN m_parameterServer;
         protected ParameterProxySet m_parameterSet;
         protected string m_serverApplicationPrefix = "Local";
@@ -297,7 +297,7 @@ namespace Lornevia.EchoSounderProcessing
 
             // The average of the four quadrants gives the full-beam signal used for power and for
             // the target-strength FFT.
-            m_RxPulseCompressedSum = (m_RxPulseCompressedPortFore + m_RxPulseCompressedForeStarboard + m_RxPulseCompressedStarboardAft + m_RxPulseCompressedAftPort) / (FloatComplex)4F;
+            m_RxPulseCompressedSum = (m_RxPulseCompressedPortFore + m_RxPulseCompressedForeStarboard + m_RxPulseCompressedStarboardAft + m_RxPulseCompressedAftPort) / (FloatComplex)NUMBER_OF_SPLITBEAM_CHANNELS;
 
             for (int i = 0; i < m_RxPulseCompressedSum.Length; i++)
             {
