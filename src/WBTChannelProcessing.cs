@@ -235,10 +235,10 @@ namespace Lornevia.EchoSounderProcessing
                                 m_sampleDistance = SoundVelocity * SampleInterval / 2.0;
                                 this.UpdateMatchedFilterCoefficients();
                             }
-                            DynamicSerializer ds = new DynamicSerializer(new BinaryReader(new MemoryStream(pBuf)));
-                            SplitBeamSampleCollection collection1 = new SplitBeamSampleCollection();
-                            ds.ReadFromStream(collection1);
-                            this.CalculatePulseCompressedSplitBeamData(ref collection1);
+                            DynamicSerializer serializer = new DynamicSerializer(new BinaryReader(new MemoryStream(pBuf)));
+                            SplitBeamSampleCollection sampleCollection = new SplitBeamSampleCollection();
+                            serializer.ReadFromStream(sampleCollection);
+                            this.CalculatePulseCompressedSplitBeamData(ref sampleCollection);
                         }
                     }
                 }
@@ -1219,7 +1219,7 @@ namespace Lornevia.EchoSounderProcessing
                     {
                         // For CW the replica is the receive filter scaled by the transmit
                         // amplitude. Example: 1000 W × 75 / 2 gives a square root of about 193.6.
-                        FloatComplex comp = new FloatComplex((float)Math.Sqrt(this.TransmitPower * TRANSDUCER_IMPEDANCE / 2.0));
+                        FloatComplex transmitAmplitude = new FloatComplex((float)Math.Sqrt(this.TransmitPower * TRANSDUCER_IMPEDANCE / 2.0));
                         m_frequencyTSData[0] = (float)this.Frequency;
                         m_frequencyTSData[1] = (float)this.Frequency;
                         m_NominalFrequency.Value = this.Frequency;
@@ -1227,7 +1227,7 @@ namespace Lornevia.EchoSounderProcessing
                         // Without CW filter taps the previous replica is kept.
                         if (m_RxFilter.Length > 0)
                         {
-                            m_TxSignal = m_RxFilter * comp;
+                            m_TxSignal = m_RxFilter * transmitAmplitude;
                             m_TxSignalConjReverse = NMathFunctions.Conj(m_TxSignal.Reverse());
                         }
                     }
@@ -1247,13 +1247,13 @@ namespace Lornevia.EchoSounderProcessing
         private FloatComplexVector GetTxSignal()
         {
             m_bandWidth = this.Sweep * this.PulseLength;
-            ReplicaGenerator f = new ReplicaGenerator();
+            ReplicaGenerator generator = new ReplicaGenerator();
 
             // Used normalized TX signal as rxFilter is normalized
-            FloatComplexVector emulatedFilterCoeffs = f.GetEmulatedFilterCoefficients((float)this.Frequency, (float)m_bandWidth, (float)PulseLength, (float)(Slope * 1.0e2));
-            FloatVector filterEnergy = NMathFunctions.Imag(emulatedFilterCoeffs);
+            FloatComplexVector emulatedFilterCoeffs = generator.GetEmulatedFilterCoefficients((float)this.Frequency, (float)m_bandWidth, (float)PulseLength, (float)(Slope * 1.0e2));
+            FloatVector imaginaryPart = NMathFunctions.Imag(emulatedFilterCoeffs);
             // Only the imaginary part is used, divided by its maximum so the peak is 1.
-            FloatComplexVector originalFilterCoefficients = (FloatComplexVector)(filterEnergy / filterEnergy[NMathFunctions.MaxIndex(filterEnergy)]);
+            FloatComplexVector originalFilterCoefficients = (FloatComplexVector)(imaginaryPart / imaginaryPart[NMathFunctions.MaxIndex(imaginaryPart)]);
 
             // Recalculate samples using the 2MHz rxfilter.file
             FloatComplexVector resampledTxSignal = new FloatComplexVector(originalFilterCoefficients.Length + m_RxFilter.Length - 1);
@@ -1265,8 +1265,8 @@ namespace Lornevia.EchoSounderProcessing
             // Takes every m_decimationFactor-th sample starting at 0. The count rounds up to
             // cover the last partial stride.
             Slice transmitSlice = new Slice(0, (resampledTxSignal.Length - 1) / m_decimationFactor + 1, m_decimationFactor);
-            FloatComplex comp = new FloatComplex((float)Math.Sqrt(this.TransmitPower * TRANSDUCER_IMPEDANCE / 2.0));
-            m_TxSignal = resampledTxSignal[transmitSlice] * comp;
+            FloatComplex transmitAmplitude = new FloatComplex((float)Math.Sqrt(this.TransmitPower * TRANSDUCER_IMPEDANCE / 2.0));
+            m_TxSignal = resampledTxSignal[transmitSlice] * transmitAmplitude;
 
             return(new FloatComplexVector(m_TxSignal));
         }
@@ -1301,19 +1301,19 @@ namespace Lornevia.EchoSounderProcessing
             else
                 mainSlice = new Range(startIndex, startIndex + noSamples - 1);
             
-            FloatComplexVector figure0Segment = autocorrelatedTxSignal[mainSlice];
+            FloatComplexVector autocorrelationSegment = autocorrelatedTxSignal[mainSlice];
             // The padding assumes the segment is at most 8192 samples long. A longer segment would
             // make the pad count negative.
-            figure0Segment.Append(new FloatComplexVector(STANDARD_FFT_SIZE - figure0Segment.Length, 0.0F));
+            autocorrelationSegment.Append(new FloatComplexVector(STANDARD_FFT_SIZE - autocorrelationSegment.Length, 0.0F));
 
             FloatComplexForward1DFFT fft = new FloatComplexForward1DFFT(STANDARD_FFT_SIZE);
-            fft.FFTInPlace(figure0Segment);
+            fft.FFTInPlace(autocorrelationSegment);
             
             // Append same array three times to enable isolated fft sample search with wide margins. No continous z step        
             m_FFTTxSignalAutoCorrelated.ResizeAndClear(0);
-            m_FFTTxSignalAutoCorrelated.Append(figure0Segment);
-            m_FFTTxSignalAutoCorrelated.Append(figure0Segment);
-            m_FFTTxSignalAutoCorrelated.Append(figure0Segment);
+            m_FFTTxSignalAutoCorrelated.Append(autocorrelationSegment);
+            m_FFTTxSignalAutoCorrelated.Append(autocorrelationSegment);
+            m_FFTTxSignalAutoCorrelated.Append(autocorrelationSegment);
         }
 
         /// <summary>
