@@ -1327,7 +1327,7 @@ namespace Lornevia.EchoSounderProcessing
         {
             {
                 double x, y;
-                Double sx = 0.0, sy = 0.0, sxy = 0.0, sx2 = 0.0, sy2 = 0.0;
+                Double sx = 0.0, sy = 0.0, sxy = 0.0, sx2 = 0.0;
                 for (int i = 0; i < no; i++)
                 {
                     x = frequency_buffer[i + index];
@@ -1336,7 +1336,6 @@ namespace Lornevia.EchoSounderProcessing
                     sy = sy + y;
                     sxy = sxy + x * y;
                     sx2 = sx2 + x * x;
-                    sy2 = sy2 + y * y;
                 }
 
                 // Ordinary least-squares slope. If every frequency in the window is equal
@@ -1345,12 +1344,12 @@ namespace Lornevia.EchoSounderProcessing
                 Double m = (no * sxy - sx * sy) / (no * sx2 - sx * sx);
                 // The pivot is the middle sample of the window (index + 250 for the callers'
                 // values), so the phase at the centre frequency is left unchanged.
-                Double b = frequency_buffer[index + no / 2];
+                Double center_frequency = frequency_buffer[index + no / 2];
 
                 for (int i = 0; i < no; i++)
                 {
                     // Remove the linear phase trend around the center frequency
-                    angle_buffer[i + index] -= (sbyte)(m * (frequency_buffer[i + index] - b));
+                    angle_buffer[i + index] -= (sbyte)(m * (frequency_buffer[i + index] - center_frequency));
                 }
             }
         }
@@ -1362,7 +1361,7 @@ namespace Lornevia.EchoSounderProcessing
         private static double StandardDeviationPhase(ref sbyte[] angle_buffer, ushort index, int no)
         {
             Double standard_deviation = 0.0;
-            Double sum, sum2, anglesq = 0.0, asq = 0.0;
+            Double angle_square_sum = 0.0, angle_sum = 0.0;
 
             {
                 // Fewer than three samples give no usable spread, so 0 is returned. Zero always
@@ -1372,15 +1371,13 @@ namespace Lornevia.EchoSounderProcessing
                     for (int i = 0; i < no; i++)
                     {
                         sbyte single_angle = angle_buffer[index + i];
-                        sum = single_angle;
-                        sum2 = single_angle * single_angle;
-                        asq = asq + sum;
-                        anglesq = anglesq + sum2;
+                        angle_sum = angle_sum + single_angle;
+                        angle_square_sum = angle_square_sum + single_angle * single_angle;
                     }
                     // Uses the one-pass form (sum of squares minus squared sum over n). Rounding
                     // can push this slightly negative, which is why Math.Abs is applied before the
                     // square root.
-                    standard_deviation = ((anglesq) - asq * asq / no) / (no - 1);
+                    standard_deviation = ((angle_square_sum) - angle_sum * angle_sum / no) / (no - 1);
                     standard_deviation = Math.Sqrt(Math.Abs(standard_deviation));
                 }
             }
